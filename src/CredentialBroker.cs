@@ -338,6 +338,10 @@ namespace AutoMate.Communications.CredentialBroker
 
         protected void WriteToLog(StringBuilder entry)
         {
+            lock (this)
+            {
+                System.IO.File.AppendAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CredentialBroker.log"), entry.ToString());
+            }
         }
 
         private async Task<Response<T>> BaseMethod<T>(Action<StringBuilder> logging, Func<Response<T>, Task> doWorkAsync)
