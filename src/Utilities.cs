@@ -28,13 +28,12 @@ namespace AutoMate.Utilities.v11
 
     public static class StringManager
     {
-        //AES-256 with the configured key; the random IV goes before the cipher text
+        //AES-256 with the configured key; the random IV of the new Aes goes before the cipher text
         public static string EncryptWithMostAdvanced(string text)
         {
             using (Aes aes = Aes.Create())
             {
                 aes.Key = Convert.FromBase64String(ConfigurationManager.AppSettings["EncryptionKey"]);
-                aes.GenerateIV();
                 byte[] plain = Encoding.UTF8.GetBytes(text);
                 using (ICryptoTransform encryptor = aes.CreateEncryptor())
                 {
