@@ -77,7 +77,7 @@ namespace CyberArkStub
                     return (404, new { ErrorCode = "APPAP004E", ErrorMsg = $"Password object matching query [Safe={safe};Object={objectName}] was not found" });
                 return (200, new { Content = password });
             }
-            return (404, new { ErrorMessage = $"No such call: {request.HttpMethod} {path}" });
+            return (404, null);
         }
     }
 }
