@@ -282,6 +282,7 @@ namespace AutoMate.Communications.CredentialBroker
                      return;
                  }
 
+                 string userId = System.Threading.Thread.CurrentPrincipal.Identity.Name;
                  string password = string.Empty;
                  bool successful = false;
                  string errorMessage = "No Connection Found.";
@@ -294,6 +295,14 @@ namespace AutoMate.Communications.CredentialBroker
                          {
                              try
                              {
+                                 //the same rights as in GetAllKeysForVaultAsync
+                                 if (!string.Equals(userId, "{6AD627E8-373B-4104-81B7-9670A9D2F430}") && !vault.AllowedUsers.Contains("{CF0A8EFD-08A7-47b1-9A2A-335B743D284A}") && !vault.AllowedUsers.Contains(userId) &&
+                                     !m_DataManager.GetAllConstructs(ConstructType.UserGroup).OfType<UserGroupConstruct>().Any(x => x.Enabled && vault.AllowedUsers.Contains(x.ID) && x.UserIDs.Any(y => y.ToLowerInvariant() == userId.ToLowerInvariant())))
+                                 {
+                                     errorMessage = AUTHFAILURE;
+                                     break;
+                                 }
+
                                  ServicePointManager.SecurityProtocol = ServicePointManager.SecurityProtocol | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
 
                                  CyberArkConnectionConstruct cyberArkConnectionConstruct = CyberArkConnectionConstruct.DeserializeObject(vault.AuthorizationInformation);

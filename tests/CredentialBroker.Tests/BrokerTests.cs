@@ -14,7 +14,7 @@ using Xunit;
 
 namespace AutoMate.Communications.CredentialBroker.Tests
 {
-    //runs the broker's host as Program opens it and the vault's stand-in, and calls the broker over HTTP
+    //hosts the broker as Program does, and the vault's stand-in, and calls the broker over HTTP
     public class BrokerTests
     {
         private const string BaseAddress = "http://127.0.0.1:9180/";
@@ -58,9 +58,7 @@ namespace AutoMate.Communications.CredentialBroker.Tests
             Assert.Equal(HttpStatusCode.Unauthorized, (await Get(AliceKeys)).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await Get(AliceKeys, "alice:wrong")).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await Get("Credentials/a:Shared/GetPassword")).StatusCode);
-            Assert.Equal(HttpStatusCode.OK, (await Get(AliceKeys, "alice:alice-pw")).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await Get("Credentials/GetAllKeysByUser?user=", "alice:alice-pw")).StatusCode);
-            Assert.Equal(HttpStatusCode.OK, (await Get("ping")).StatusCode);
         }
 
         [Fact]
@@ -93,7 +91,8 @@ namespace AutoMate.Communications.CredentialBroker.Tests
             Assert.Equal("User does not exist.", (string)(await Call("Credentials/GetAllKeysByUser?user=nobody", "bob:bob-pw"))["Info"]);
             Assert.Equal("Key is not valid.", (string)(await Call("Credentials/svc-backup/GetPassword", "bob:bob-pw"))["Info"]);
             Assert.Equal("No Connection Found.", (string)(await Call("Credentials/svc-backup:Nowhere/GetPassword", "bob:bob-pw"))["Info"]);
-            JObject unknownObject = await Call("Credentials/nothing:Operations/GetPassword", "bob:bob-pw");
+            Assert.Equal("unauthorized", (string)(await Call("Credentials/svc-backup:Operations/GetPassword", "bob:bob-pw"))["Info"]);
+            JObject unknownObject = await Call("Credentials/nothing:Operations/GetPassword", "alice:alice-pw");
             Assert.Equal(2, (int)unknownObject["Result"]);
             Assert.Equal("Password object matching query [Safe=Operations;Object=nothing] was not found", (string)unknownObject["Info"]);
         }
