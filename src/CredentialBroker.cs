@@ -108,7 +108,7 @@ namespace AutoMate.Communications.CredentialBroker
                          {
                              theResponse.Data = new KeyInfo() { KeyInfos = listCredentialConnectionKeyInfo };
                              theResponse.Result = CredentialRequestStatus.OK;
-                             theResponse.Info = $"No credentials connections found.";
+                             theResponse.Info = "No credentials connections found.";
                              return;
                          }
 
@@ -142,7 +142,7 @@ namespace AutoMate.Communications.CredentialBroker
                         }
                     }
 
-                    var tasks = vaultConnections.Select(x => GetAllKeysForVaultAsync(x as VaultConnectionConstruct, userId, allowedUserGroupIds)).ToList();
+                    var tasks = vaultConnections.Select(x => GetAllKeysForVaultAsync(x, userId, allowedUserGroupIds)).ToList();
                     var results = await Task.WhenAll(tasks);
                     listCredentialConnectionKeyInfo.AddRange(results.Where(x => x.Item1).Select(x => x.Item3));
 
@@ -173,10 +173,7 @@ namespace AutoMate.Communications.CredentialBroker
 
                 }
 
-                KeyInfo data = new KeyInfo();
-                data.KeyInfos = listCredentialConnectionKeyInfo;
-
-                theResponse.Data = data;
+                theResponse.Data = new KeyInfo() { KeyInfos = listCredentialConnectionKeyInfo };
                 theResponse.Result = result;
                 theResponse.Info = resultInfo;
             });
