@@ -151,9 +151,9 @@ namespace AutoMate.Communications.CredentialBroker
                     if (failures.Any())
                     {
                         StringBuilder sb = new StringBuilder();
-                        foreach (var temp in failures)
+                        foreach (var failure in failures)
                         {
-                            sb.Append($"Credentials Connection '{temp.Item2?.Name}' - {temp.Item4?.Message}");
+                            sb.Append($"Credentials Connection '{failure.Item2?.Name}' - {failure.Item4?.Message}");
                             sb.Append(Environment.NewLine);
                         }
                         resultInfo = sb.ToString();
