@@ -48,7 +48,7 @@ namespace AutoMate.Communications.CredentialBroker.Tests
             JObject body = JObject.Parse(await response.Content.ReadAsStringAsync());
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal("Status code: 200", (string)body["Data"]);
-            Assert.Equal(0, (int)body["Result"]);
+            Assert.Equal((int)CredentialRequestStatus.OK, (int)body["Result"]);
             Assert.Contains("Ping (/ping)", File.ReadAllText(log));
         }
 
@@ -65,7 +65,7 @@ namespace AutoMate.Communications.CredentialBroker.Tests
         public async Task GroupMemberGetsTheKeysOfTheGroupsAndEveryonesVaults()
         {
             JObject body = await Call(AliceKeys, "alice:alice-pw");
-            Assert.Equal(0, (int)body["Result"]);
+            Assert.Equal((int)CredentialRequestStatus.OK, (int)body["Result"]);
             Assert.Equal("Operations:svc-backup,svc-deploy Shared:svc-printer Legacy:", string.Join(" ", body["Data"]["KeyInfos"].Select(x => x["CCName"] + ":" + string.Join(",", x["Objects"]))));
         }
 
@@ -86,14 +86,14 @@ namespace AutoMate.Communications.CredentialBroker.Tests
         public async Task FailuresAnswerWithTheirReason()
         {
             JObject refused = await Call(BobKeys, "bob:bob-pw");
-            Assert.Equal(1, (int)refused["Result"]);
+            Assert.Equal((int)CredentialRequestStatus.Warning, (int)refused["Result"]);
             Assert.Equal("Credentials Connection 'Legacy' - Unauthorized" + Environment.NewLine, (string)refused["Info"]);
             Assert.Equal("User does not exist.", (string)(await Call("Credentials/GetAllKeysByUser?user=nobody", "bob:bob-pw"))["Info"]);
             Assert.Equal("Key is not valid.", (string)(await Call("Credentials/svc-backup/GetPassword", "bob:bob-pw"))["Info"]);
             Assert.Equal("No Connection Found.", (string)(await Call("Credentials/svc-backup:Nowhere/GetPassword", "bob:bob-pw"))["Info"]);
             Assert.Equal("unauthorized", (string)(await Call("Credentials/svc-backup:Operations/GetPassword", "bob:bob-pw"))["Info"]);
             JObject unknownObject = await Call("Credentials/nothing:Operations/GetPassword", "alice:alice-pw");
-            Assert.Equal(2, (int)unknownObject["Result"]);
+            Assert.Equal((int)CredentialRequestStatus.Error, (int)unknownObject["Result"]);
             Assert.Equal("Password object matching query [Safe=Operations;Object=nothing] was not found", (string)unknownObject["Info"]);
         }
     }
